@@ -69,12 +69,8 @@ namespace Ixledor.UiElements
             int height = this.BackgroundImage.Size.Height;
                         
             Rectangle rect = new Rectangle(0, 0, width, height);
-            // A second copy at 75% scale, offset by 50 pixels: a 200 by 100 image is drawn at
-            // (50,50) with size 150 by 75.
-            Rectangle rectSmall = new Rectangle(50, 50, (int)(.75 * width), (int)(.75 * height));
 
             graphics.DrawImage(this.BackgroundImage, rect);
-            graphics.DrawImage(this.BackgroundImage, rectSmall);
         }
     }
 }
