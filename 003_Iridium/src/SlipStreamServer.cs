@@ -1,0 +1,9 @@
+using System;
+
+namespace Iridium {
+  /// <summary>
+  /// The remoting object that SlipStreamClientPlugin registers for other processes.
+  /// </summary>
+  public class SlipStreamServer : MarshalByRefObject {
+  }
+}
