@@ -195,11 +195,9 @@ namespace FenteLix
 
                                                 d = new IxledorNOWInterfaceData();
                                                 d.Name = name;
-                                                // Only the text after the last '-' is kept. When the
-                                                // name holds no '-', LastIndexOf returns -1 and the
-                                                // whole string is kept. For example, "a-b-XYZ"
-                                                // becomes "XYZ".
-                                                d.Guid = guid.Substring(guid.LastIndexOf("-") + 1);
+                                                // The driver names an adapter "\DEVICE\{GUID}": only
+                                                // the text after the last '\' is kept.
+                                                d.Guid = guid.Substring(guid.LastIndexOf("\\") + 1);
                                                 d.Mac = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}",
                                                     rasLinks.RasLinks[j].LocalAddress[0],
                                                     rasLinks.RasLinks[j].LocalAddress[1],
@@ -277,7 +275,7 @@ namespace FenteLix
                                     {
                                         IxledorNOWInterfaceData d = new IxledorNOWInterfaceData();
                                         d.Name = name;
-                                        d.Guid = guid.Substring(guid.LastIndexOf("-") + 1);
+                                        d.Guid = guid.Substring(guid.LastIndexOf("\\") + 1);
                                         d.Mac = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}",
                                             tcpList.m_czCurrentAddress[i * 6],
                                             tcpList.m_czCurrentAddress[i * 6 + 1],
@@ -286,7 +284,7 @@ namespace FenteLix
                                             tcpList.m_czCurrentAddress[i * 6 + 4],
                                             tcpList.m_czCurrentAddress[i * 6 + 5]);
                                         d.Type = tcpList.m_nAdapterMediumList[i];
-                                        d.Ip = IpServices.GetIpFromGuid(interfaces, d.Guid);
+                                        d.Ip = IpServices.GetLocalIp(interfaces, d.Guid);
                                         d.Speed = -1;
 
                                         foreach (NetworkInterface n in interfaces)
@@ -732,12 +730,12 @@ namespace FenteLix
                                             {
                                                 // Only each interface's first IPv4 address is
                                                 // compared. If it differs, the interface is skipped
-                                                // and the search stops for this link.
+                                                // and the search goes on with the next one.
                                                 if (uni.Address.AddressFamily == AddressFamily.InterNetwork)
                                                 {
-                                                    foundAdapter = true;
                                                     if (!uni.Address.ToString().Equals(localIp))
                                                         break;
+                                                    foundAdapter = true;
                                                     // Only IPv4 DNS servers are returned. If that
                                                     // interface has none, the search ends with no result
                                                     // for this link.

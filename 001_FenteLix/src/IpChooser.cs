@@ -140,9 +140,9 @@ namespace FenteLix
                 }
             }
 
-            // Entries are inserted at index 0, so the last one is the oldest. If it was still seen
-            // during this call, it is dropped and the search is repeated with a rescan.
-            if (pm.avoidedIps.Count > 0 && pm.avoidedIps[pm.avoidedIps.Count - 1].lastSeen.CompareTo(oldTime) > 0)
+            // Entries are inserted at index 0, so the last one is the oldest. If it was not seen
+            // during this call, it is stale: it is dropped and the search is repeated with a rescan.
+            if (pm.avoidedIps.Count > 0 && pm.avoidedIps[pm.avoidedIps.Count - 1].lastSeen.CompareTo(oldTime) < 0)
             {
                 pm.avoidedIps.RemoveAt(pm.avoidedIps.Count - 1);
                 return GetUseableIp(true);
@@ -245,6 +245,9 @@ namespace FenteLix
         {
             public string lastUsedIp;
             public List<AvoidedIPRange> avoidedIps;
+            // Not saved: the constructor always adds both ranges, and loading a saved list would
+            // add them again at every start.
+            [System.Xml.Serialization.XmlIgnore]
             public List<AvoidedIPRange> blackListedIps;
 
             public IpInformation()

@@ -439,7 +439,7 @@ namespace FenteLix {
 
                 // The state is read twice, once through cs and once directly, so the two checks
                 // can see different snapshots.
-                if (cs.data.currentAPMode.mode == IxledorAPMode.ADHOC || IxledorNOWService.GetIxledorState().data.currentAPMode.mode == global::IxledorAPMode.OFF) {
+                if (cs.data.currentAPMode.mode == IxledorAPMode.ADHOC || IxledorNOWService.GetIxledorState().data.currentAPMode.mode == IxledorAPMode.OFF) {
                     bool hotspotResult = IpServices.setHotspotStaticIp();
 
                     if (!hotspotResult) {

@@ -11,7 +11,10 @@ namespace FenteLix
         AP,
 
         [EnumMember]
-        ADHOC
+        ADHOC,
+
+        [EnumMember]
+        OFF
     }
 
     [DataContract]

@@ -145,7 +145,7 @@ namespace FenteLix
         private static void OpenSettingsXml(string sFilename)
         {
             var newStyleSerializer = new XmlSerializer(typeof(IxledorSaveFileXml));
-            TextReader reader = new StreamReader(sFilename);
+            TextReader reader = new StringReader(File.ReadAllText(sFilename));
 
 
             log.Debug("SaveFile.OpenSettings: opened file, trying...");
@@ -165,7 +165,7 @@ namespace FenteLix
         }
         private static void OpenSettingsXmlOld(string sFilename) {
             var oldStyleSerializer = new XmlSerializer(typeof(DataStorage));
-            TextReader reader = new StreamReader(sFilename);
+            TextReader reader = new StringReader(File.ReadAllText(sFilename));
 
             log.Debug("SaveFile.OpenSettings: opened file, trying...");
             var oldStyleSettings = (DataStorage)oldStyleSerializer.Deserialize(reader);
@@ -222,6 +222,7 @@ namespace FenteLix
                 saveFile.advanced.powerManagement = IxledorNOWService.powerManagementState;
                 saveFile.advanced.useUPnPServer = WinPkLib.NAT.GetUPnPServer();
                 saveFile.advanced.useUPnPForwarding = WinPkLib.NAT.GetUPnPForwarding();
+                saveFile.advanced.defaultAccessRights = IxledorNOWService.DefaultClientAccessRights;
 
                 serializer.Serialize(writer, saveFile);
                 writer.Close();

@@ -1,0 +1,32 @@
+using System;
+using log4net;
+using log4net.Config;
+
+namespace FenteLix
+{
+    /// <summary>
+    /// Starts the hotspot service, runs it until Enter or the end of input, then stops it.
+    /// </summary>
+    public class Program
+    {
+        protected static readonly ILog log = LogManager.GetLogger(typeof(Program));
+
+        public static void Main()
+        {
+            BasicConfigurator.Configure();
+            SaveFile.OpenSettings();
+            Plugins.GetInstance();
+            Adapters.GetAdapters();
+            log.Info("SetupIPScheme: " + IpServices.SetupIPScheme());
+            log.Info("StartNat: " + Adapters.StartNat());
+
+            Console.WriteLine("FenteLix is running; press Enter to stop.");
+            Console.ReadLine();
+
+            log.Info("StopNat: " + Adapters.StopNat());
+            log.Info("TeardownIPScheme: " + IpServices.TeardownIPScheme());
+            Plugins.GetInstance().ClosePlugins();
+            SaveFile.Save();
+        }
+    }
+}
