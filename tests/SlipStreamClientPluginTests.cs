@@ -31,7 +31,8 @@ public class SlipStreamClientPluginTests
     [Fact]
     public void InitializeRegistersTheServerAndDisposeUnregistersIt()
     {
-        var channel = new IpcServerChannel("SlipStreamTest" + Guid.NewGuid().ToString("N"));
+        string channelName = "SlipStreamTest" + Guid.NewGuid().ToString("N");
+        var channel = new IpcServerChannel(channelName, channelName);
         var host = new Host { Register = (type, name) => { ChannelServices.RegisterChannel(channel, false); return channel; } };
         var plugin = new SlipStreamClientPlugin { Host = host };
 
