@@ -196,44 +196,34 @@ namespace FenteLix
 
         public static void OnIdle(bool bInitialStart)
         {
-            foreach (IDialerPlugin plugin in DialerPlugins())
-            {
-                try
-                {
-                    plugin.OnIdle(bInitialStart);
-                }
-                catch (System.Exception e)
-                {
-                    log.Error("DialerPluginProxy.OnIdle: " + plugin.Name, e);
-                }
-            }
+            EachDialerPlugin("OnIdle", delegate(IDialerPlugin plugin) { plugin.OnIdle(bInitialStart); });
         }
 
         public static void OnClientConnect(int cConnectedClients)
         {
-            foreach (IDialerPlugin plugin in DialerPlugins())
+            EachDialerPlugin("OnClientConnect", delegate(IDialerPlugin plugin) { plugin.OnClientConnect(cConnectedClients); });
+        }
+
+        /// <summary>
+        /// Calls each loaded dialer plugin; one that throws is logged and the others still get
+        /// the call.
+        /// </summary>
+        private static void EachDialerPlugin(string call, System.Action<IDialerPlugin> action)
+        {
+            Plugins host = Plugins.GetInstance();
+            if (host == null || host.AvailableDialerPlugins == null)
+                return;
+            foreach (AvailablePlugin plugin in host.AvailableDialerPlugins)
             {
                 try
                 {
-                    plugin.OnClientConnect(cConnectedClients);
+                    action((IDialerPlugin)plugin.Instance);
                 }
                 catch (System.Exception e)
                 {
-                    log.Error("DialerPluginProxy.OnClientConnect: " + plugin.Name, e);
+                    log.Error("DialerPluginProxy." + call + ": " + plugin.Instance.Name, e);
                 }
             }
-        }
-
-        private static List<IDialerPlugin> DialerPlugins()
-        {
-            var plugins = new List<IDialerPlugin>();
-            Plugins host = Plugins.GetInstance();
-            if (host != null && host.AvailableDialerPlugins != null)
-            {
-                foreach (AvailablePlugin plugin in host.AvailableDialerPlugins)
-                    plugins.Add((IDialerPlugin)plugin.Instance);
-            }
-            return plugins;
         }
     }
 

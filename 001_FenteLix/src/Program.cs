@@ -27,6 +27,7 @@ namespace FenteLix
             log.Info("TeardownIPScheme: " + IpServices.TeardownIPScheme());
             Plugins.GetInstance().ClosePlugins();
             SaveFile.Save();
+            log.Info("Settings saved in " + Ixledor.Directories.Settings);
         }
     }
 }
