@@ -8,11 +8,8 @@ using Xunit;
 [Collection("Service")]
 public class SaveFileTests
 {
-    readonly ServiceFixture service;
-
     public SaveFileTests(ServiceFixture service)
     {
-        this.service = service;
         foreach (string file in Directory.GetFiles(Directories.Settings, "Settings*.xml"))
             File.Delete(file);
     }

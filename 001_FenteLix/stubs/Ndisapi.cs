@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using Win32APISPace;
 
 namespace NdisapiSpace
 {
@@ -28,7 +29,6 @@ namespace NdisapiSpace
     public struct ADAPTER_MODE
     {
         public IntPtr hAdapterHandle;
-        public uint dwFlags;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -118,7 +118,6 @@ namespace NdisapiSpace
 
         public static bool GetAdapterMode(IntPtr hOpen, ref ADAPTER_MODE mode)
         {
-            mode.dwFlags = 0;
             return true;
         }
 
@@ -146,7 +145,7 @@ namespace NdisapiSpace
             {
                 if (address.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    int major = Environment.OSVersion.Version.Major;
+                    int major = OSVERSIONINFO.GetVersion().dwMajorVersion;
                     int at = major == 4 ? 4 : major < 6 ? 8 : 584;
                     Array.Copy(address.Address.GetAddressBytes(), 0, links.RasLinks[0].ProtocolBuffer, at, 4);
                     break;
