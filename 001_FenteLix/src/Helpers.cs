@@ -15,6 +15,12 @@ namespace Ixledor
         public static string Install = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         public static string Settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenteLix", "Settings") + Path.DirectorySeparatorChar;
         public static string Cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenteLix", "Cache") + Path.DirectorySeparatorChar;
+
+        static Directories()
+        {
+            Directory.CreateDirectory(Settings);
+            Directory.CreateDirectory(Cache);
+        }
     }
 
     /// <summary>

@@ -14,8 +14,8 @@ namespace FenteLix
         public static void Main()
         {
             BasicConfigurator.Configure();
-            SaveFile.OpenSettings();
             Plugins.GetInstance();
+            SaveFile.OpenSettings();
             Adapters.GetAdapters();
             log.Info("SetupIPScheme: " + IpServices.SetupIPScheme());
             log.Info("StartNat: " + Adapters.StartNat());
