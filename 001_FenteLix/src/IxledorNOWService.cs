@@ -210,10 +210,10 @@ namespace FenteLix
         /// </summary>
         private static void EachDialerPlugin(string call, System.Action<IDialerPlugin> action)
         {
-            Plugins host = Plugins.GetInstance();
-            if (host == null || host.AvailableDialerPlugins == null)
+            AvailablePlugins plugins = Plugins.GetInstance().AvailableDialerPlugins;
+            if (plugins == null)
                 return;
-            foreach (AvailablePlugin plugin in host.AvailableDialerPlugins)
+            foreach (AvailablePlugin plugin in plugins)
             {
                 try
                 {
