@@ -58,7 +58,7 @@ public class IpServicesTests
 
         ServiceFixture.SetHotspot(ServiceFixture.Tap);
         Assert.True(IpServices.removeStaticIp("192.168.5.1"));
-        Assert.Contains("netsh interface ip set address " + ServiceFixture.Tap + " dhcp192.168.5.1\nOk.", service.Logged());
+        Assert.Contains("netsh interface ip set address " + ServiceFixture.Tap + " dhcp\nOk.", service.Logged());
     }
 
     [Fact]

@@ -41,6 +41,12 @@ public class PluginsTests
         host.ClosePlugins();
         Assert.True(dialer.Disposed);
         Assert.Empty(host.AvailableDialerPlugins);
+
+        // With no Plugins folder the host has no plugins, and asking or closing still works.
+        host.FindPlugins();
+        Assert.Empty(host.AvailableDialerPlugins);
+        Assert.Null(host.GetSetting("no such plugin", "apn"));
+        host.ClosePlugins();
     }
 
     [Fact]

@@ -142,12 +142,13 @@ namespace FenteLix
                                     /*
                                      * These are all PPP connections
                                      */
+                                    IntPtr phRasLinks = IntPtr.Zero;
                                     try
                                     {
                                         // The buffer is unmanaged memory sized for one RAS_LINKS.
                                         // The driver fills it, and it is copied into a managed
                                         // struct before it is read.
-                                        IntPtr phRasLinks = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RAS_LINKS)));
+                                        phRasLinks = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RAS_LINKS)));
                                         if (Ndisapi.GetRasLinks(hOpen, tcpList.m_nAdapterHandle[i], phRasLinks))
                                         {
                                             RAS_LINKS rasLinks = (RAS_LINKS)Marshal.PtrToStructure(phRasLinks, typeof(RAS_LINKS));
@@ -262,11 +263,14 @@ namespace FenteLix
                                         {
                                             logger.Error("could not get raslinks info ");
                                         }
-                                        Marshal.FreeHGlobal(phRasLinks);
                                     }
                                     catch (Exception ex)
                                     {
                                         logger.Error("Adapters.GetEnabledAdapters(): exception while reading RAS links: ", ex);
+                                    }
+                                    finally
+                                    {
+                                        Marshal.FreeHGlobal(phRasLinks);
                                     }
                                 }
                                 else
@@ -554,6 +558,7 @@ namespace FenteLix
                     Ndisapi.GetTcpipBoundAdaptersInfo(hOpen, ref tcpList);
                     for (int i = 0; i < (int)tcpList.m_nAdapterCount; i++)
                     {
+                        IntPtr phRasLinks = IntPtr.Zero;
                         try
                         {
                             string name = Ndisapi.ConvertAdapterName(tcpList.m_szAdapterNameList, i * 256, (uint)osinfo.dwPlatformId, (uint)osinfo.dwMajorVersion);
@@ -565,7 +570,7 @@ namespace FenteLix
                                 /*
                                  * These are all PPP connections
                                  */
-                                IntPtr phRasLinks = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RAS_LINKS)));
+                                phRasLinks = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RAS_LINKS)));
                                 Ndisapi.GetRasLinks(hOpen, tcpList.m_nAdapterHandle[i], phRasLinks);
                                 RAS_LINKS rasLinks = (RAS_LINKS)Marshal.PtrToStructure(phRasLinks, typeof(RAS_LINKS));
                                 Console.WriteLine("Adapters.GetEnabledAdapters(): Found RasLinks, count=" + rasLinks.nNumberOfLinks);
@@ -597,15 +602,20 @@ namespace FenteLix
                                     // uppercase "XX:XX:..." form built above.
                                     if (macAddress.Equals(localMac))
                                     {
+                                        Ndisapi.CloseFilterDriver(hOpen);
+                                        gcPtcpList.Free();
                                         return localIp;
                                     }
                                 }
-                                Marshal.FreeHGlobal(phRasLinks);
                             }
                         }
                         catch (Exception e)
                         {
                             logger.Error("Adapters.IsPrivateAdapter()", e);
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(phRasLinks);
                         }
                     }
                 }
@@ -645,6 +655,7 @@ namespace FenteLix
                     Ndisapi.GetTcpipBoundAdaptersInfo(hOpen, ref tcpList);
                     for (int i = 0; i < (int)tcpList.m_nAdapterCount; i++)
                     {
+                        IntPtr phRasLinks = IntPtr.Zero;
                         try
                         {
                             string name = Ndisapi.ConvertAdapterName(tcpList.m_szAdapterNameList, i * 256, (uint)osinfo.dwPlatformId, (uint)osinfo.dwMajorVersion);
@@ -656,7 +667,7 @@ namespace FenteLix
                                 /*
                                  * These are all PPP connections
                                  */
-                                IntPtr phRasLinks = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RAS_LINKS)));
+                                phRasLinks = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RAS_LINKS)));
                                 Ndisapi.GetRasLinks(hOpen, tcpList.m_nAdapterHandle[i], phRasLinks);
                                 RAS_LINKS rasLinks = (RAS_LINKS)Marshal.PtrToStructure(phRasLinks, typeof(RAS_LINKS));
                                 logger.Debug("Adapters.GetEnabledAdapters(): Found RasLinks, count=" + rasLinks.nNumberOfLinks);
@@ -742,7 +753,11 @@ namespace FenteLix
                                                     foreach (IPAddress local in adapter.GetIPProperties().DnsAddresses)
                                                     {
                                                         if ((local.AddressFamily == AddressFamily.InterNetwork))
+                                                        {
+                                                            Ndisapi.CloseFilterDriver(hOpen);
+                                                            gcPtcpList.Free();
                                                             return local.ToString();
+                                                        }
                                                     }
                                                     break;
                                                 }
@@ -752,12 +767,15 @@ namespace FenteLix
                                         }
                                     }
                                 }
-                                Marshal.FreeHGlobal(phRasLinks);
                             }
                         }
                         catch (Exception e)
                         {
                             logger.Error("Adapters.IsPrivateAdapter()", e);
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(phRasLinks);
                         }
                     }
                 }

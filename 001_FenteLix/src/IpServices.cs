@@ -118,8 +118,7 @@ namespace FenteLix {
 
         /// <summary>
         /// Switches the hotspot adapter back to DHCP through netsh. The address argument is only
-        /// parsed and appended to the command. An address that cannot be parsed throws and yields
-        /// false.
+        /// parsed. An address that cannot be parsed throws and yields false.
         /// </summary>
         public static bool removeStaticIp(string ipToRemove) {
             bool result = false;
@@ -167,10 +166,10 @@ namespace FenteLix {
 
                 string netshCmd;
                 if (BuildProps.IsXP()) {
-                        netshCmd = @"netsh interface ip set address " + interfaceName + @" dhcp" + ipToRemove;
+                        netshCmd = @"netsh interface ip set address """ + interfaceName + @""" dhcp";
 
                 } else {
-                        netshCmd = @"netsh interface ip set address " + interfaceName + @" dhcp" + ipToRemove;
+                        netshCmd = @"netsh interface ip set address """ + interfaceName + @""" dhcp";
                 }
 
                 log.Debug(netshCmd);
@@ -201,13 +200,13 @@ namespace FenteLix {
                         ManagementBaseObject setNetworkOptions = objMO.GetMethodParameters("EnableStatic");
                         ManagementBaseObject setGateway = objMO.GetMethodParameters("SetGateways");
 
-                        // With no address given, the adapter is first put on DHCP with its DNS
-                        // list cleared. The static calls below still run afterwards, using
-                        // IpAddresses.
+                        // With no address given, the adapter is put on DHCP with its DNS list
+                        // cleared, and the static calls below are skipped.
                         if (String.IsNullOrEmpty(IpAddresses)) {
                             setDNS["DNSServerSearchOrder"] = null;
                             objMO.InvokeMethod("EnableDHCP", null, null);
                             objMO.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
+                            break;
 
                         }
                         setGateway["DefaultIPGateway"] = new string[] { Gateway };

@@ -79,6 +79,7 @@ namespace FenteLix
             if (availablePlugins == null)
             {
                 log.Debug("No dialer plugins found.");
+                availablePlugins = new AvailablePlugins();
                 return;
             }
             foreach (AvailablePlugin plugin in availablePlugins)
@@ -118,7 +119,7 @@ namespace FenteLix
                 if (File.Exists(Directories.Settings + "PluginSettings.xml"))
                 {
                     var serializer = new XmlSerializer(typeof(List<SaveableSettingCollection>));
-                    TextReader reader = new StreamReader(Directories.Settings + "PluginSettings.xml");
+                    TextReader reader = new StringReader(File.ReadAllText(Directories.Settings + "PluginSettings.xml"));
 
                     log.Debug("Plugins.OpenSettings: opened file, trying to read settings...");
 
@@ -189,9 +190,8 @@ namespace FenteLix
                 log.Debug("Plugins.SaveSettings: Trying to save...");
 
                 XmlSerializer serializer = new XmlSerializer(typeof(List<SaveableSettingCollection>));
-                TextWriter writer = new StreamWriter(Directories.Settings + "PluginSettings.xml");
-                serializer.Serialize(writer, ConvertPluginSettingsCollectionToSaveableSettingCollectionList(pluginSettings));
-                writer.Close();
+                using (TextWriter writer = new StreamWriter(Directories.Settings + "PluginSettings.xml"))
+                    serializer.Serialize(writer, ConvertPluginSettingsCollectionToSaveableSettingCollectionList(pluginSettings));
             }
             catch (Exception e)
             {
@@ -355,13 +355,13 @@ namespace FenteLix
             try
             {
                 string channelName = "IpcEndpoint" + serverType.FullName;
-                SecurityIdentifier sidw = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                NTAccount acw = (NTAccount)sidw.Translate(typeof(NTAccount));
-                Console.WriteLine("WorldSid = "+acw.Value);
+                // Only the account that runs this process may connect to the channel.
+                string account = WindowsIdentity.GetCurrent().Name;
+                Console.WriteLine("authorizedGroup = " + account);
 
                 IDictionary d = new Hashtable();
                 d["portName"] = channelName;
-                d["authorizedGroup"] = acw.Value;
+                d["authorizedGroup"] = account;
 
                 channel = new IpcServerChannel(d, new BinaryServerFormatterSinkProvider());
                 try

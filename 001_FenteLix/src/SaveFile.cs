@@ -183,8 +183,8 @@ namespace FenteLix
 
             settings.currentAPGuid = oldStyle.currentAPGuid;
             settings.currentAPMode = oldStyle.currentAPMode;
-            settings.internet = new IxledorSaveFileXml().settings.internet;
-            settings.internetGuid = new IxledorSaveFileXml().settings.internetGuid;
+            settings.internet = oldStyle.internet;
+            settings.internetGuid = oldStyle.internetGuid;
             settings.maxClients = oldStyle.maxClients;
             settings.password = oldStyle.password;
             settings.running = false;
@@ -211,7 +211,6 @@ namespace FenteLix
                     Directory.CreateDirectory(Directories.Settings);
                 }
 
-                var writer = new StreamWriter(Directories.Settings + "Settings.xml");
                 var saveFile = new IxledorSaveFileXml();
                 saveFile.settings = IxledorNOWService.GetSettings();
                 saveFile.clientInformation = Clients.GetClientList();
@@ -224,8 +223,8 @@ namespace FenteLix
                 saveFile.advanced.useUPnPForwarding = WinPkLib.NAT.GetUPnPForwarding();
                 saveFile.advanced.defaultAccessRights = IxledorNOWService.DefaultClientAccessRights;
 
-                serializer.Serialize(writer, saveFile);
-                writer.Close();
+                using (var writer = new StreamWriter(Directories.Settings + "Settings.xml"))
+                    serializer.Serialize(writer, saveFile);
                 if (File.Exists(Directories.Settings + "Settings_bak.xml"))
                 {
                     File.Delete(Directories.Settings + "Settings_bak.xml");
