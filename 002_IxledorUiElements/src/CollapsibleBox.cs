@@ -44,7 +44,8 @@ namespace Ixledor.UiElements
             // Draws one pixel inside the clip rectangle so the right and bottom edges stay
             // visible; a partial repaint outlines only the invalidated region, not the whole
             // header.
-            e.Graphics.DrawRectangle(new Pen(HeaderBorderColor), e.ClipRectangle.Left, e.ClipRectangle.Top, e.ClipRectangle.Width - 1, e.ClipRectangle.Height - 1);
+            using (Pen pen = new Pen(HeaderBorderColor))
+                e.Graphics.DrawRectangle(pen, e.ClipRectangle.Left, e.ClipRectangle.Top, e.ClipRectangle.Width - 1, e.ClipRectangle.Height - 1);
             base.OnPaint(e);
         }
 

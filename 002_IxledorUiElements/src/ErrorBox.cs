@@ -37,8 +37,8 @@ namespace Ixledor.UiElements
             try
             {
                 var key = @"HTTP\shell\open\command";
-                var registryKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(key, false);
-                return ((String)registryKey.GetValue(null, null)).Split('"')[1];
+                using (var registryKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(key, false))
+                    return ((String)registryKey.GetValue(null, null)).Split('"')[1];
             } 
             catch (Exception)
             {

@@ -28,8 +28,8 @@ namespace Ixledor.UiElements
             // text box.
             if (m.Msg == 0xf)
             {
-                Graphics g = this.CreateGraphics();
-                g.DrawRectangle(p, this.ClientRectangle);
+                using (Graphics g = this.CreateGraphics())
+                    g.DrawRectangle(p, this.ClientRectangle);
             }
         }
 
@@ -171,6 +171,7 @@ namespace Ixledor.UiElements
                 this.borderColor = value;
                 // The border pen is 2 pixels wide once a colour is set; the default pen is black
                 // and 1 pixel wide.
+                p.Dispose();
                 p = new Pen(borderColor, 2);
                 this.Invalidate();
             }

@@ -22,8 +22,8 @@ namespace Ixledor.UiElements
             // itself.
             if (m.Msg == 0xf)
             {
-                Graphics g = this.CreateGraphics();
-                g.DrawRectangle(pen, this.ClientRectangle);
+                using (Graphics g = this.CreateGraphics())
+                    g.DrawRectangle(pen, this.ClientRectangle);
             }
         }
 
@@ -44,6 +44,7 @@ namespace Ixledor.UiElements
             set
             {
                 this.borderColor = value;
+                this.pen.Dispose();
                 this.pen = new Pen(this.borderColor, 2);
                 this.Invalidate();
             }

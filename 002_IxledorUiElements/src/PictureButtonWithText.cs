@@ -37,7 +37,10 @@ namespace Ixledor.UiElements
             format.LineAlignment = StringAlignment.Center;
             // White bold 10pt Segoe UI text, centred both ways in DisplayRectangle and drawn after
             // the image so it appears on top.
-            g.DrawString(s, new Font("Segoe UI", 10f, FontStyle.Bold), new SolidBrush(Color.White), DisplayRectangle, format);
+            using (format)
+            using (Font font = new Font("Segoe UI", 10f, FontStyle.Bold))
+            using (SolidBrush brush = new SolidBrush(Color.White))
+                g.DrawString(s, font, brush, DisplayRectangle, format);
         }
     }
 }
