@@ -210,10 +210,7 @@ namespace FenteLix
         /// </summary>
         private static void EachDialerPlugin(string call, System.Action<IDialerPlugin> action)
         {
-            AvailablePlugins plugins = Plugins.GetInstance().AvailableDialerPlugins;
-            if (plugins == null)
-                return;
-            foreach (AvailablePlugin plugin in plugins)
+            foreach (AvailablePlugin plugin in Plugins.GetInstance().AvailableDialerPlugins)
             {
                 try
                 {
