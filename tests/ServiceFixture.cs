@@ -27,7 +27,7 @@ public class ServiceFixture : IDisposable
         Directories.Settings = Path.Combine(Folder, "Settings") + Path.DirectorySeparatorChar;
         Directories.Cache = Path.Combine(Folder, "Cache") + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(Directories.Settings);
-        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_FenteLix/stubs"));
+        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../FenteLix/stubs"));
         Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         BasicConfigurator.Configure(Log);
 
