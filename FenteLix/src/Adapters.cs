@@ -66,8 +66,8 @@ namespace FenteLix
                 logger.Info("Ip: " + d.Ip);
                 logger.Info("Type: " + d.Type);
                 logger.Info("Speed: " + d.Speed);
-                if ((IDialerPlugin)d.dialerPlugin != null)
-                    logger.Info("DialerPluginName: " + ((IPlugin)d.dialerPlugin).Name);
+                if (d.dialerPlugin != null)
+                    logger.Info("DialerPluginName: " + d.dialerPlugin.Name);
             }
             logger.Info(" ");
 
@@ -238,7 +238,7 @@ namespace FenteLix
                                                             // NetworkInterface.Speed is in bits per second, and
                                                             // this stores it divided by 1024. For example,
                                                             // 100000000 becomes about 97656.25.
-                                                            d.Speed = (double)n.Speed / (double)1024;
+                                                            d.Speed = (double)n.Speed / 1024;
                                                             if (n.OperationalStatus == OperationalStatus.Up)
                                                             {
                                                                 d.hasInternet = true;
@@ -298,7 +298,7 @@ namespace FenteLix
                                             {
                                                 if (a.Address.ToString().Equals(d.Ip))
                                                 {
-                                                    d.Speed = (double)n.Speed / (double)1024;
+                                                    d.Speed = (double)n.Speed / 1024;
                                                     if (n.OperationalStatus == OperationalStatus.Up)
                                                     {
                                                         d.hasInternet = true;
@@ -396,7 +396,7 @@ namespace FenteLix
                                     item.WarnNoInternet = pad.WarnNoInternet;
 
                                     item.dialerPlugin = pad.dialerInterface;
-                                    PluginSettingCollection collection = new PluginSettingCollection((IPlugin)item.dialerPlugin);
+                                    PluginSettingCollection collection = new PluginSettingCollection(item.dialerPlugin);
                                     foreach (PluginSetting setting in pad.settings)
                                     {
                                         // settings.Add with a name that is already present would
@@ -449,7 +449,7 @@ namespace FenteLix
                                 a.hasInternet = pad.hasInternet;
                                 a.WarnNoInternet = pad.WarnNoInternet;
                                 a.dialerPlugin = pad.dialerInterface;
-                                PluginSettingCollection collection = new PluginSettingCollection((IPlugin)a.dialerPlugin);
+                                PluginSettingCollection collection = new PluginSettingCollection(a.dialerPlugin);
                                 foreach (PluginSetting setting in pad.settings)
                                 {
                                     collection.settings.Add(setting.Name, setting);

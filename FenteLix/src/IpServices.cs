@@ -403,7 +403,7 @@ namespace FenteLix {
         /// octet in the low byte.
         /// </summary>
         public static string UlongToIpString(uint ip) {
-            IPAddress newIpAddress = new IPAddress(BitConverter.GetBytes((UInt32)ip));
+            IPAddress newIpAddress = new IPAddress(BitConverter.GetBytes(ip));
             return newIpAddress.ToString();
         }
 

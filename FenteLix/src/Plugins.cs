@@ -214,7 +214,7 @@ namespace FenteLix
             bool settingExists = theCollection.settings.ContainsKey(setting.Name);
             if (!settingExists || writeIfExists) {
                 log.Debug("Plugins.AddSetting: Writing out setting '" + setting.Name + "' for " + plugin.Name);
-                theCollection.settings[setting.Name] = (PluginSetting)setting;
+                theCollection.settings[setting.Name] = setting;
             }
 
             SaveSettings();

@@ -94,7 +94,7 @@ namespace Iridium {
       catch (Exception ex) {
         // The failure is logged rather than rethrown, so the plugin still loads without its
         // server.
-        Host.LogError(this, (object)"Unable to RegisterServer in RemotingSSPlugin", ex);
+        Host.LogError(this, "Unable to RegisterServer in RemotingSSPlugin", ex);
       }
     }
 
@@ -106,11 +106,11 @@ namespace Iridium {
       // that does not exist.
       if (this.channel != null) {
         try {
-          ChannelServices.UnregisterChannel((IChannel) this.channel);
+          ChannelServices.UnregisterChannel(this.channel);
         }
         catch (Exception ex) {
           // Unregister errors are logged and swallowed so plugin unload always completes.
-          Host.LogError(this, (object)"Unable to UnregisterChannel in RemotingSSPlugin", ex);
+          Host.LogError(this, "Unable to UnregisterChannel in RemotingSSPlugin", ex);
         }
       }
     }

@@ -107,8 +107,8 @@ namespace Ixledor.UiElements
                 collapsedHeight = value;
                 // The header row and the expander column are set to the same value, so 30 gives a
                 // 30 by 30 square cell for the button.
-                headersLayout.RowStyles[0].Height = (float)collapsedHeight;
-                headersLayout.ColumnStyles[1].Width = (float)collapsedHeight; //make it square, same size as the height
+                headersLayout.RowStyles[0].Height = collapsedHeight;
+                headersLayout.ColumnStyles[1].Width = collapsedHeight; //make it square, same size as the height
             }
         }
 
