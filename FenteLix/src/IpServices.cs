@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using ErrorNumber;
 using Ixledor;
 using Analytics;
-using Inssider;
 using System.Runtime.InteropServices;
 
 namespace FenteLix {
@@ -47,8 +46,6 @@ namespace FenteLix {
                 // interfaces match, the last one wins.
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces()) {
                     if (StringHelper.isSameGuid(ixledorNICGUID, ni.Id)) {
-                        MacAddress mac = new MacAddress(ni.GetPhysicalAddress().GetAddressBytes());
-                        mac.ToString().ToLower();
                         interfaceName = ni.Name;
                     }
                 }
@@ -74,8 +71,6 @@ namespace FenteLix {
 
                 broadcastBytes[broadcastBytes.Length - 1] = (byte)(broadcastBytes[broadcastBytes.Length - 1] - 1);
                 IPAddress broadcast = new IPAddress(broadcastBytes);
-
-                broadcast.ToString();
 
                 string netshCmd;
                 if (BuildProps.IsXP()) {
@@ -134,8 +129,6 @@ namespace FenteLix {
                 string interfaceName = string.Empty;
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces()) {
                     if (StringHelper.isSameGuid(ixledorNICGUID, ni.Id)) {
-                        MacAddress mac = new MacAddress(ni.GetPhysicalAddress().GetAddressBytes());
-                        mac.ToString().ToLower();
                         interfaceName = ni.Name;
                     }
                 }
@@ -161,8 +154,6 @@ namespace FenteLix {
 
                 broadcastBytes[broadcastBytes.Length - 1] = (byte)(broadcastBytes[broadcastBytes.Length - 1] - 1);
                 IPAddress broadcast = new IPAddress(broadcastBytes);
-
-                broadcast.ToString();
 
                 string netshCmd;
                 if (BuildProps.IsXP()) {
@@ -243,8 +234,6 @@ namespace FenteLix {
                 string interfaceName = string.Empty;
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces()) {
                     if (StringHelper.isSameGuid(ixledorNICGUID, ni.Id)) {
-                        MacAddress mac = new MacAddress(ni.GetPhysicalAddress().GetAddressBytes());
-                        mac.ToString().ToLower();
                         interfaceName = ni.Name;
                     }
                 }
@@ -320,11 +309,7 @@ namespace FenteLix {
                 }
             }
             log.Debug("Got no good info from NetworkInterface. Trying NetworkListManager.");
-            String result = NetworkListManager.getInterfaceDnsIp(inetInterfaceMac);
-            if (result != null)
-                return result;
-
-            return null;
+            return NetworkListManager.getInterfaceDnsIp(inetInterfaceMac);
         }
 
         public static string getDescForGuid(string guid) {
@@ -482,8 +467,7 @@ namespace FenteLix {
                 if (StringHelper.isSameGuid(ni.Id, device)) {
                     foreach (UnicastIPAddressInformation unicastAddr in ni.GetIPProperties().UnicastAddresses) {
                         if (unicastAddr.Address.AddressFamily == AddressFamily.InterNetwork) {
-                            string tempIP = unicastAddr.Address.ToString();
-                            return tempIP;
+                            return unicastAddr.Address.ToString();
                         }
                     }
                 }
