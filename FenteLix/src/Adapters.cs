@@ -125,14 +125,14 @@ namespace FenteLix
                             {
                                 // The raw slot keeps its trailing NUL padding, and ProcessName
                                 // trims it to get the GUID-bearing name.
-                                string nameTmp1 = Encoding.Default.GetString(tcpList.m_szAdapterNameList, i * 256, 256);
+                                string rawName = Encoding.Default.GetString(tcpList.m_szAdapterNameList, i * 256, 256);
                                 string name = Ndisapi.ConvertAdapterName(tcpList.m_szAdapterNameList, i * 256, (uint)osinfo.dwPlatformId, (uint)osinfo.dwMajorVersion);
 
                                 ADAPTER_MODE mode = new ADAPTER_MODE();
                                 mode.hAdapterHandle = tcpList.m_nAdapterHandle[i];
                                 Ndisapi.GetAdapterMode(hOpen, ref mode);
 
-                                string guid = ProcessName(nameTmp1);
+                                string guid = ProcessName(rawName);
 
                                 // WAN-medium adapters can carry several PPP links, and each link
                                 // becomes its own entry with the link's MAC and IP. All other

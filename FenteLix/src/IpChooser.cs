@@ -13,7 +13,7 @@ namespace FenteLix
 	{
         public IpChooser() {}
 
-        private static IpInformation pm = new IpInformation();
+        private static IpInformation ipInformation = new IpInformation();
         protected static readonly ILog log = LogManager.GetLogger(typeof(IpChooser));
 
         /// <summary>
@@ -22,12 +22,12 @@ namespace FenteLix
         /// </summary>
         public static void SetIpInformation(IpInformation newipInformation)
         {
-            pm = newipInformation;
+            ipInformation = newipInformation;
         }
 
         public static IpInformation GetIpInformation()
         {
-            return pm;
+            return ipInformation;
         }
 
         public static string GetUseableIp()
@@ -43,8 +43,8 @@ namespace FenteLix
         /// </summary>
         public static string GetUseableIp(bool recheck)
         {
-            if (!recheck && !string.IsNullOrEmpty(pm.lastUsedIp))
-                return pm.lastUsedIp;
+            if (!recheck && !string.IsNullOrEmpty(ipInformation.lastUsedIp))
+                return ipInformation.lastUsedIp;
 
             // Taken before the scan so that entries recorded during this call can be told apart
             // from older ones in the retry step below.
@@ -95,56 +95,56 @@ namespace FenteLix
 
             // Keeps the previous address when it still clashes with nothing, so the hotspot does
             // not move without need.
-            if (!string.IsNullOrEmpty(pm.lastUsedIp) && IsUseable(IpServices.IpStringToUlong(pm.lastUsedIp)))
+            if (!string.IsNullOrEmpty(ipInformation.lastUsedIp) && IsUseable(IpServices.IpStringToUlong(ipInformation.lastUsedIp)))
             {
-                return pm.lastUsedIp;
+                return ipInformation.lastUsedIp;
             }
 
             Random r = new Random();
 
             //try 192.168.0.1 - 192.168.254.1
             int startPos = r.Next(0, 0xFE);
-            for (int cost = 0x00; cost <= 0xFE; cost++)
+            for (int step = 0x00; step <= 0xFE; step++)
             {
-                string newIp = "192.168." + (cost + startPos) % 255 + ".1";
+                string newIp = "192.168." + (step + startPos) % 255 + ".1";
                 if (IsUseable(IpServices.IpStringToUlong(newIp)))
                 {
-                    pm.lastUsedIp = newIp;
-                    return pm.lastUsedIp;
+                    ipInformation.lastUsedIp = newIp;
+                    return ipInformation.lastUsedIp;
                 }
             }
 
             //try 172.16.0.1 - 172.31.0.1
             startPos = r.Next(0, 0x0F);
-            // Covers 16 second octets. For example, startPos 5 with cost 12 gives (12+5)%16 = 1,
+            // Covers 16 second octets. For example, startPos 5 with step 12 gives (12+5)%16 = 1,
             // so 172.17.0.1.
-            for (int cost = 0x00; cost <= 0x0F; cost++)
+            for (int step = 0x00; step <= 0x0F; step++)
             {
-                string newIp = "172." + (0x10 + (cost + startPos) % 16) + ".0.1";
+                string newIp = "172." + (0x10 + (step + startPos) % 16) + ".0.1";
                 if (IsUseable(IpServices.IpStringToUlong(newIp)))
                 {
-                    pm.lastUsedIp = newIp;
-                    return pm.lastUsedIp;
+                    ipInformation.lastUsedIp = newIp;
+                    return ipInformation.lastUsedIp;
                 }
             }
 
             //try 10.0.0.1 - 10.254.0.1
             startPos = r.Next(0, 0xFE);
-            for (int cost = 0x00; cost <= 0xFE; cost++)
+            for (int step = 0x00; step <= 0xFE; step++)
             {
-                string newIp = "10." + ((cost + startPos) % 255) + ".0.1";
+                string newIp = "10." + ((step + startPos) % 255) + ".0.1";
                 if (IsUseable(IpServices.IpStringToUlong(newIp)))
                 {
-                    pm.lastUsedIp = newIp;
-                    return pm.lastUsedIp;
+                    ipInformation.lastUsedIp = newIp;
+                    return ipInformation.lastUsedIp;
                 }
             }
 
             // Entries are inserted at index 0, so the last one is the oldest. If it was not seen
             // during this call, it is stale: it is dropped and the search is repeated with a rescan.
-            if (pm.avoidedIps.Count > 0 && pm.avoidedIps[pm.avoidedIps.Count - 1].lastSeen.CompareTo(oldTime) < 0)
+            if (ipInformation.avoidedIps.Count > 0 && ipInformation.avoidedIps[ipInformation.avoidedIps.Count - 1].lastSeen.CompareTo(oldTime) < 0)
             {
-                pm.avoidedIps.RemoveAt(pm.avoidedIps.Count - 1);
+                ipInformation.avoidedIps.RemoveAt(ipInformation.avoidedIps.Count - 1);
                 return GetUseableIp(true);
             }
 
@@ -152,8 +152,8 @@ namespace FenteLix
             Reporting.logCrashWithFullLog(ErrorMessages.GLITCH_ERR_NO_NIC);
             // Clearing the cache makes the next plain call rescan instead of returning a stale
             // value.
-            pm.lastUsedIp = string.Empty;
-            return pm.lastUsedIp;
+            ipInformation.lastUsedIp = string.Empty;
+            return ipInformation.lastUsedIp;
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace FenteLix
             {
                 log.Debug("Testing " + IpServices.UlongToIpString(ip));
                 bool avoid = false;
-                foreach (AvoidedIPRange r in pm.blackListedIps)
+                foreach (AvoidedIPRange r in ipInformation.blackListedIps)
                 {
                     // Compares under the range's own mask. A zero mask would therefore match every
                     // address.
@@ -180,7 +180,7 @@ namespace FenteLix
 
                 if (!avoid)
                 {
-                    foreach (AvoidedIPRange r in pm.avoidedIps)
+                    foreach (AvoidedIPRange r in ipInformation.avoidedIps)
                     {
                         if ((ip & r.mask) == (r.ip & r.mask))
                         {
@@ -211,8 +211,8 @@ namespace FenteLix
             nr.mask = mask;
             // Compares each existing entry under its own mask, so the same network recorded with a
             // different mask also counts as a match.
-            pm.avoidedIps.RemoveAll(delegate(AvoidedIPRange r) { return (nr.ip & nr.mask) == (r.ip & r.mask); });
-            pm.avoidedIps.Insert(0, nr);
+            ipInformation.avoidedIps.RemoveAll(delegate(AvoidedIPRange r) { return (nr.ip & nr.mask) == (r.ip & r.mask); });
+            ipInformation.avoidedIps.Insert(0, nr);
         }
 
         public class AvoidedIPRange
